@@ -100,9 +100,13 @@ namespace Evviria.OfficeConfig
 
                     string runAs = SaveRunAs(appIdKey, rollbackFolder, appId);
 
-                    if (Registry.LocalMachine.OpenSubKey($@"{DCOM_CONFIG_KEY}\{appId}") == null)
+                    string recordKey = $@"{DCOM_CONFIG_KEY}\{appId}";
+                    RegistryKey existingRecord = Registry.LocalMachine.OpenSubKey(recordKey);
+                    existingRecord?.Close();
+
+                    if (existingRecord == null)
                     {
-                        using (RegistryKey record = Registry.LocalMachine.CreateSubKey($@"{DCOM_CONFIG_KEY}\{appId}"))
+                        using (RegistryKey record = Registry.LocalMachine.CreateSubKey(recordKey))
                         {
                             if (runAs != null)
                             {
