@@ -38,7 +38,7 @@ namespace PdfCeUtilities
                     {
                         rule = new RegistryAccessRule(
                             new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                            RegistryRights.FullControl,
+                            RegistryRights.ReadKey,
                             InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                             PropagationFlags.None,
                             AccessControlType.Allow);

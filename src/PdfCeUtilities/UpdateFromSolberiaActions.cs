@@ -33,7 +33,7 @@ namespace PdfCeUtilities
                     {
                         rules = new RegistryAccessRule(
                         new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                        RegistryRights.FullControl,
+                        RegistryRights.ReadKey,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                         PropagationFlags.None,
                         AccessControlType.Allow);
@@ -233,7 +233,7 @@ namespace PdfCeUtilities
                 {
                     rules = new RegistryAccessRule(
                     new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                    RegistryRights.FullControl,
+                    RegistryRights.ReadKey,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None,
                     AccessControlType.Allow);
