@@ -101,7 +101,7 @@ namespace PdfCeUtilities
                     // at least we have to alter the logfile path
                     try
                     {
-                        if (rk_new.GetValueKind(PDFCE_LOGFILE_VALNAME) == RegistryValueKind.String)
+                        if (rk_new.GetValueNames().Contains(PDFCE_LOGFILE_VALNAME) && rk_new.GetValueKind(PDFCE_LOGFILE_VALNAME) == RegistryValueKind.String)
                         {
                             string logfilePath = (string)rk_new.GetValue(PDFCE_LOGFILE_VALNAME);
                             string pf32 = Environment.GetEnvironmentVariable(@"ProgramFiles(x86)"); // normally C:\Program Files (x86)
