@@ -160,7 +160,7 @@ namespace PdfCeUtilities
                 try
                 {
                     session.Log("Rolling back settings move to 64-bit Evviria registry: deleting key in 64-bit registry ...");
-                    Registry.LocalMachine.DeleteSubKeyTree(PDFC_PROPERTIES_KEY_DEST);
+                    Registry.LocalMachine.DeleteSubKeyTree(PDFC_PROPERTIES_KEY_DEST, false);
                     session.Log("... done.");
                 }
                 catch
@@ -181,7 +181,7 @@ namespace PdfCeUtilities
                 try
                 {
                     session.Log("Finishing settings move to 64-bit Evviria registry: deleting old key in 32-bit registry ...");
-                    Registry.LocalMachine.DeleteSubKeyTree(PDFC_PROPERTIES_KEY32);
+                    Registry.LocalMachine.DeleteSubKeyTree(PDFC_PROPERTIES_KEY32, false);
                     session.Log("... done.");
                 }
                 catch
@@ -193,7 +193,7 @@ namespace PdfCeUtilities
                 try
                 {
                     session.Log("Finishing settings move to 64-bit Evviria registry: deleting old key in 64-bit registry ...");
-                    Registry.LocalMachine.DeleteSubKeyTree(PDFC_PROPERTIES_KEY);
+                    Registry.LocalMachine.DeleteSubKeyTree(PDFC_PROPERTIES_KEY, false);
                     session.Log("... done.");
                 }
                 catch

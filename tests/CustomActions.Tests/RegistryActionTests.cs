@@ -75,6 +75,10 @@ namespace CustomActions.Tests
                 Assert.Equal(ActionResult.Success, new Installer().Run(UpdateFromSolberiaActions.FinishUpdateFromSolberiaRegistry));
                 Assert.False(Exists(SOLBERIA_KEY32));
                 Assert.False(Exists(SOLBERIA_KEY));
+
+                Installer.SetValue(SOLBERIA_KEY, "old", "64-bit");
+                Assert.Equal(ActionResult.Success, new Installer().Run(UpdateFromSolberiaActions.FinishUpdateFromSolberiaRegistry));
+                Assert.False(Exists(SOLBERIA_KEY));
             }
             finally
             {
