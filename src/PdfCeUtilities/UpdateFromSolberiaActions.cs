@@ -254,20 +254,6 @@ namespace PdfCeUtilities
                     return ActionResult.Failure;
                 }
 
-                // delete possibly existing target key
-                try
-                {
-                    session.Log($"Deleting existing target key ...");
-                    Registry.LocalMachine.DeleteSubKeyTree(targetRegPath);
-                    session.Log($"... done.");
-                }
-                catch
-                {
-                    session.Log($"... not found or failed.");
-                }
-
-                session.Log($"Copying data ...");
-
                 // open source key
                 RegistryKey sourceKey;
                 try
@@ -284,6 +270,20 @@ namespace PdfCeUtilities
                     session.Log($"Could not open source registry key: {ex.Message}");
                     return ActionResult.Failure;
                 }
+
+                // delete possibly existing target key
+                try
+                {
+                    session.Log($"Deleting existing target key ...");
+                    Registry.LocalMachine.DeleteSubKeyTree(targetRegPath);
+                    session.Log($"... done.");
+                }
+                catch
+                {
+                    session.Log($"... not found or failed.");
+                }
+
+                session.Log($"Copying data ...");
 
                 RegistryKey targetKey;
                 try

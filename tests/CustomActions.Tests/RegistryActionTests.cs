@@ -110,6 +110,9 @@ namespace CustomActions.Tests
                     Assert.Equal(RegistryValueKind.ExpandString, restored.GetValueKind("logfile"));
                     Assert.Equal(@"%ProgramFiles%\pdfc.log", restored.GetValue("logfile", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
                 }
+
+                Assert.Equal(ActionResult.Success, new Installer().Run(UpdateFromSolberiaActions.RestoreEvviriaRegistry));
+                Assert.Equal(300, Installer.GetValue(EVVIRIA_KEY + @"\Profiles", "dpi"));
             }
             finally
             {
