@@ -227,11 +227,11 @@ namespace PdfCeUtilities
 
             foreach (string k in src.GetSubKeyNames())
             {
-                var srcSubKey = src.OpenSubKey(k);
-                var tgtSubKey = tgt.CreateSubKey(k, RegistryKeyPermissionCheck.ReadWriteSubTree, sec);
-                CopyRegKey(srcSubKey, tgtSubKey, sec);
-                srcSubKey.Close();
-                tgtSubKey.Close();
+                using (var srcSubKey = src.OpenSubKey(k))
+                using (var tgtSubKey = tgt.CreateSubKey(k, RegistryKeyPermissionCheck.ReadWriteSubTree, sec))
+                {
+                    CopyRegKey(srcSubKey, tgtSubKey, sec);
+                }
             }
         }
 

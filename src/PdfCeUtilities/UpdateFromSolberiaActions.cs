@@ -343,11 +343,11 @@ namespace PdfCeUtilities
             }
             foreach (string e in src.GetSubKeyNames())
             {
-                RegistryKey en = src.OpenSubKey(e);
-                RegistryKey tn = tgt.CreateSubKey(e, RegistryKeyPermissionCheck.ReadWriteSubTree, sec);
-                CopyRegKey(en, tn, sec);
-                en.Close();
-                tn.Close();
+                using (RegistryKey en = src.OpenSubKey(e))
+                using (RegistryKey tn = tgt.CreateSubKey(e, RegistryKeyPermissionCheck.ReadWriteSubTree, sec))
+                {
+                    CopyRegKey(en, tn, sec);
+                }
             }
         }
 

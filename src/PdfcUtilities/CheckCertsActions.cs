@@ -60,6 +60,7 @@ namespace PdfcUtilities
                     {
                         if (x509Store.Certificates.Find(X509FindType.FindBySerialNumber, cert.Value, false).Count >= 1)
                         {
+                            x509Store.Close();
                             return true;
                         }
                     }
