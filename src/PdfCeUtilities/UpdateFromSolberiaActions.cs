@@ -28,10 +28,10 @@ namespace PdfCeUtilities
                 try
                 {
                     RegistrySecurity rs = new RegistrySecurity();
-                    RegistryAccessRule rules = null;
+                    RegistryAccessRule rule = null;
                     try
                     {
-                        rules = new RegistryAccessRule(
+                        rule = new RegistryAccessRule(
                         new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                         RegistryRights.ReadKey,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
@@ -46,7 +46,7 @@ namespace PdfCeUtilities
 
                     try
                     {
-                        rs.SetAccessRule(rules);
+                        rs.SetAccessRule(rule);
                     }
                     catch (Exception ex)
                     {
@@ -57,14 +57,14 @@ namespace PdfCeUtilities
                     session.Log("... first step (32-bit Solberia to 64-bit Evviria) ...");
 
                     // open 32-bit key
-                    RegistryKey fileSrc;
+                    RegistryKey sourceKey;
                     try
                     {
-                        fileSrc = Registry.LocalMachine.OpenSubKey(PDFC_PROPERTIES_KEY32, false);
-                        if (fileSrc is null)
+                        sourceKey = Registry.LocalMachine.OpenSubKey(PDFC_PROPERTIES_KEY32, false);
+                        if (sourceKey is null)
                         {
                             session.Log("32-bit Solberia registry key does not exist");
-                            goto CheckFinishyOffice;
+                            goto CopyOfficeKey;
                         }
                     }
                     catch (Exception ex)
@@ -73,10 +73,10 @@ namespace PdfCeUtilities
                         return ActionResult.Failure;
                     }
 
-                    RegistryKey fileBackup;
+                    RegistryKey targetKey;
                     try
                     {
-                        fileBackup = Registry.LocalMachine.CreateSubKey(PDFC_PROPERTIES_KEY_DEST, RegistryKeyPermissionCheck.ReadWriteSubTree, rs);
+                        targetKey = Registry.LocalMachine.CreateSubKey(PDFC_PROPERTIES_KEY_DEST, RegistryKeyPermissionCheck.ReadWriteSubTree, rs);
                     }
                     catch (Exception ex)
                     {
@@ -86,7 +86,7 @@ namespace PdfCeUtilities
 
                     try
                     {
-                        CopyRegKey(fileSrc, fileBackup, rs);
+                        CopyRegKey(sourceKey, targetKey, rs);
                     }
                     catch (Exception ex)
                     {
@@ -94,17 +94,17 @@ namespace PdfCeUtilities
                         return ActionResult.Failure;
                     }
                     
-                    fileSrc.Close();
-                    fileBackup.Close();
+                    sourceKey.Close();
+                    targetKey.Close();
 
-                CheckFinishyOffice:
-                    session.Log($"... first step (64-bit Solberia Office to 64-bit Evviria Office) ...");
+                CopyOfficeKey:
+                    session.Log("... first step (64-bit Solberia Office to 64-bit Evviria Office) ...");
 
                     // open 64-bit office key
                     try
                     {
-                        fileSrc = Registry.LocalMachine.OpenSubKey(PDFC_OFFICE_KEY, false);
-                        if (fileSrc is null)
+                        sourceKey = Registry.LocalMachine.OpenSubKey(PDFC_OFFICE_KEY, false);
+                        if (sourceKey is null)
                         {
                             session.Log("64-bit Solberia Office registry key does not exist");
                             session.Log("... done.");
@@ -119,7 +119,7 @@ namespace PdfCeUtilities
 
                     try
                     {
-                        fileBackup = Registry.LocalMachine.CreateSubKey(PDFC_OFFICE_KEY_DEST, RegistryKeyPermissionCheck.ReadWriteSubTree, rs);
+                        targetKey = Registry.LocalMachine.CreateSubKey(PDFC_OFFICE_KEY_DEST, RegistryKeyPermissionCheck.ReadWriteSubTree, rs);
                     }
                     catch (Exception ex)
                     {
@@ -129,7 +129,7 @@ namespace PdfCeUtilities
 
                     try
                     {
-                        CopyRegKey(fileSrc, fileBackup, rs);
+                        CopyRegKey(sourceKey, targetKey, rs);
                     }
                     catch (Exception ex)
                     {
@@ -137,8 +137,8 @@ namespace PdfCeUtilities
                         return ActionResult.Failure;
                     }
 
-                    fileSrc.Close();
-                    fileBackup.Close();
+                    sourceKey.Close();
+                    targetKey.Close();
 
                     session.Log("... done.");
                 }
@@ -228,10 +228,10 @@ namespace PdfCeUtilities
             try
             {
                 RegistrySecurity rs = new RegistrySecurity();
-                RegistryAccessRule rules = null;
+                RegistryAccessRule rule = null;
                 try
                 {
-                    rules = new RegistryAccessRule(
+                    rule = new RegistryAccessRule(
                     new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                     RegistryRights.ReadKey,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
@@ -246,7 +246,7 @@ namespace PdfCeUtilities
 
                 try
                 {
-                    rs.SetAccessRule(rules);
+                    rs.SetAccessRule(rule);
                 }
                 catch (Exception ex)
                 {
@@ -274,16 +274,16 @@ namespace PdfCeUtilities
                 // delete possibly existing target key
                 try
                 {
-                    session.Log($"Deleting existing target key ...");
+                    session.Log("Deleting existing target key ...");
                     Registry.LocalMachine.DeleteSubKeyTree(targetRegPath);
-                    session.Log($"... done.");
+                    session.Log("... done.");
                 }
                 catch
                 {
-                    session.Log($"... not found or failed.");
+                    session.Log("... not found or failed.");
                 }
 
-                session.Log($"Copying data ...");
+                session.Log("Copying data ...");
 
                 RegistryKey targetKey;
                 try
@@ -309,19 +309,19 @@ namespace PdfCeUtilities
                 sourceKey.Close();
                 targetKey.Close();
 
-                session.Log($"... done.");
+                session.Log("... done.");
 
                 if (deleteSource)
                 {
                     try
                     {
-                        session.Log($"Deleting source key ...");
+                        session.Log("Deleting source key ...");
                         Registry.LocalMachine.DeleteSubKeyTree(sourceRegPath);
-                        session.Log($"... done.");
+                        session.Log("... done.");
                     }
                     catch
                     {
-                        session.Log($"... not found or failed.");
+                        session.Log("... not found or failed.");
                         // ignore error
                     }
                 }
@@ -341,12 +341,12 @@ namespace PdfCeUtilities
             {
                 CopyRegValue(src, tgt, value);
             }
-            foreach (string e in src.GetSubKeyNames())
+            foreach (string subKeyName in src.GetSubKeyNames())
             {
-                using (RegistryKey en = src.OpenSubKey(e))
-                using (RegistryKey tn = tgt.CreateSubKey(e, RegistryKeyPermissionCheck.ReadWriteSubTree, sec))
+                using (RegistryKey srcSubKey = src.OpenSubKey(subKeyName))
+                using (RegistryKey tgtSubKey = tgt.CreateSubKey(subKeyName, RegistryKeyPermissionCheck.ReadWriteSubTree, sec))
                 {
-                    CopyRegKey(en, tn, sec);
+                    CopyRegKey(srcSubKey, tgtSubKey, sec);
                 }
             }
         }
