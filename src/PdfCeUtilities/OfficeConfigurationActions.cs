@@ -84,9 +84,9 @@ namespace PdfCeUtilities
 
             try
             {
-                string rolbackFolder = GetOfficeConfigRollbackFolder();
+                string rollbackFolder = GetOfficeConfigRollbackFolder();
 
-                Directory.CreateDirectory(rolbackFolder);
+                Directory.CreateDirectory(rollbackFolder);
 
                 if (account == "LocalSystem")
                 {
@@ -96,15 +96,14 @@ namespace PdfCeUtilities
                     password = string.Empty; // must be set because here it contains the password for LocalSystem
                 }
 
-                OfficeConfiguration.ConfigureOfficeForAutomation(account, domain, password, rolbackFolder, 
+                OfficeConfiguration.ConfigureOfficeForAutomation(account, domain, password, rollbackFolder, 
                     msg => session.Log(msg));
 
-                Directory.Delete(rolbackFolder, true);
+                Directory.Delete(rollbackFolder, true);
             }
             catch (Exception ex)
             {
-                string msg = $"Error applying Office DCOM configuration for {domain}\\{account}: {Environment.NewLine}{ex.Message}";
-                session.Log(msg);
+                session.Log($"Error applying Office DCOM configuration for {domain}\\{account}: {Environment.NewLine}{ex.Message}");
 
                 Record record = new Record();
                 record.FormatString = officeFailedMsg;
@@ -121,16 +120,15 @@ namespace PdfCeUtilities
         {
             try
             {
-                string rolbackFolder = GetOfficeConfigRollbackFolder();
+                string rollbackFolder = GetOfficeConfigRollbackFolder();
 
-                OfficeConfiguration.RollBackChanges(rolbackFolder);
+                OfficeConfiguration.RollBackChanges(rollbackFolder);
 
-                Directory.Delete(rolbackFolder, true);
+                Directory.Delete(rollbackFolder, true);
             }
             catch (Exception ex)
             {
-                string msg = $"Error rolling back Office DCOM configuration: {ex.Message}";
-                session.Log(msg);
+                session.Log($"Error rolling back Office DCOM configuration: {ex.Message}");
             }
 
             return ActionResult.Success;
@@ -145,8 +143,7 @@ namespace PdfCeUtilities
             }
             catch (Exception ex)
             {
-                string msg = $"Error resetting Office DCOM configuration: {ex.Message}";
-                session.Log(msg);
+                session.Log($"Error resetting Office DCOM configuration: {ex.Message}");
             }
 
             return ActionResult.Success;
