@@ -1,7 +1,6 @@
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
 using System;
-using System.Linq;
 
 namespace PdfCeUtilities
 {
@@ -26,7 +25,7 @@ namespace PdfCeUtilities
 
                     if (string.IsNullOrEmpty(uninstallCommand))
                     {
-                        throw new Exception($@"Neither value 'QuietUninstallString' nor value 'UninstallString' was found.");
+                        throw new Exception("Neither value 'QuietUninstallString' nor value 'UninstallString' was found.");
                     }
                 }
             }

@@ -1,7 +1,6 @@
 using Microsoft.Deployment.WindowsInstaller;
 using System;
 using System.Diagnostics;
-using System.Security.Cryptography;
 
 namespace PdfCeUtilities
 {

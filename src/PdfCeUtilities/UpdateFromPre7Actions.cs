@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.ServiceProcess;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
 using System.Security.AccessControl;
@@ -52,9 +51,9 @@ namespace PdfCeUtilities
                     {
                         sec.SetAccessRule(rule);
                     }
-                    catch (Exception e2)
+                    catch (Exception e)
                     {
-                        session.Log("Could not set access rule: " + e2.Message);
+                        session.Log("Could not set access rule: " + e.Message);
                         return ActionResult.Failure;
                     }
 
