@@ -42,7 +42,7 @@ namespace PdfcUtilities
             }
 
             session["CERTS_INSTALLED"] = "1";
-            session.Log($"Certificate check succeeded");
+            session.Log("Certificate check succeeded");
 
             return ActionResult.Success;
         }
@@ -50,7 +50,7 @@ namespace PdfcUtilities
         public static bool FindCert(KeyValuePair<string, string> cert)
         {
             StoreName[] storenames = { StoreName.AuthRoot, StoreName.Root, StoreName.CertificateAuthority, StoreName.My };
-            foreach (StoreLocation storeLocation in (StoreLocation[])Enum.GetValues(typeof(StoreLocation)))
+            foreach (StoreLocation storeLocation in Enum.GetValues(typeof(StoreLocation)))
             {
                 foreach (StoreName storeName in storenames)
                 {
@@ -64,7 +64,7 @@ namespace PdfcUtilities
                             return true;
                         }
                     }
-                    catch (System.Exception)
+                    catch (Exception)
                     { // ignore: file not found or insufficient privileges 
                     }
                     x509Store.Close();

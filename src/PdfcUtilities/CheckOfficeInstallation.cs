@@ -10,7 +10,7 @@ namespace PdfcUtilities
         static readonly string[] basekeys = { @"HKEY_LOCAL_MACHINE\Software\Microsoft\Office\{0}\Common\InstallRoot", @"HKEY_LOCAL_MACHINE\Software\WOW6432Node\Microsoft\Office\{0}\Common\InstallRoot" };
         static readonly string[] versions = { "7.0", "8.0", "9.0", "10.0", "11.0", "12.0", "14.0", "15.0", "16.0" };
 
-        static readonly string keyname = "Path";
+        static readonly string valuename = "Path";
         [CustomAction]
         public static ActionResult CheckIfOfficeIsInstalled(Session session)
         {
@@ -39,7 +39,7 @@ namespace PdfcUtilities
 
                     try
                     {
-                        if (Microsoft.Win32.Registry.GetValue(basekey, keyname, null) != null)
+                        if (Registry.GetValue(basekey, valuename, null) != null)
                         {
                             Console.WriteLine("Found office installation at version: " +  version);
                             return true;
