@@ -84,7 +84,7 @@ namespace PdfCeUtilities
                         return ActionResult.Failure;
                     }
 
-                    // copy elements (recursive, overrites existing)
+                    // copy elements (recursive, overwrites existing)
                     try
                     {
                         CopyRegKey(rk_old, rk_new, sec);
@@ -148,7 +148,7 @@ namespace PdfCeUtilities
                         return ActionResult.Failure;
                     }
 
-                    // copy elements (recursive, overrites existing)
+                    // copy elements (recursive, overwrites existing)
                     try
                     {
                         CopyRegKey(rk_old, rk_new, sec);
